@@ -164,9 +164,8 @@ static class Instalador
         // Não dá para apagar a pasta onde este próprio programa está rodando.
         ProcessStartInfo x = new ProcessStartInfo("cmd.exe", "/c timeout /t 2 >nul & rmdir /s /q \"" + Pasta + "\"");
         x.CreateNoWindow = true; x.UseShellExecute = false;
-        Process.Start(x);
-
         Aviso("O Popina foi removido.", MessageBoxIcon.Information);
+        Process.Start(x);
         return 0;
     }
 

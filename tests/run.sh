@@ -64,7 +64,18 @@ desinstala()
     ate [ ! -e "$P" ]
 }
 
-for caso in instala abre abre_sem_navegador desinstala
+# Com os avisos: o último fica aberto mais que os dois segundos do cmd.exe.
+desinstala_devagar()
+{
+    popina "$EXE" /silencioso
+    xvfb-run -a sh -c 'mono "$0" "$1" /desinstalar & xdotool search --sync --name Popina >/dev/null; xdotool key Return
+        sleep 3; xdotool search --sync --name Popina >/dev/null; xdotool key Return; wait' \
+        "$RAIZ/stubs/bin/Release/net48/Windows.exe" "$P/Popina.exe"
+    [ ! -e "$REG" ]
+    ate [ ! -e "$P" ]
+}
+
+for caso in instala abre abre_sem_navegador desinstala desinstala_devagar
 do
     export HOME=$(mktemp -d)
     P=$HOME/.local/share/ZalvaNo/Popina
