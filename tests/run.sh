@@ -7,6 +7,7 @@ dotnet build stubs/Windows.csproj -c Release -nologo -v q || exit 1
 unset XDG_CONFIG_HOME XDG_DATA_HOME
 RAIZ=$PWD
 EXE=$RAIZ/src/bin/Release/net48/Instalar.exe
+WINDOWS=$RAIZ/stubs/bin/Release/net48/Windows.exe
 URL=https://zalvano-store.example/app/popina/
 APP="--app=$URL --start-maximized"
 passou=0
@@ -14,7 +15,7 @@ falhou=0
 
 popina()
 {
-    xvfb-run -a mono "$RAIZ/stubs/bin/Release/net48/Windows.exe" "$@"
+    xvfb-run -a mono "$WINDOWS" "$@"
 }
 
 # O navegador e o cmd.exe rodam à parte: espera até cinco segundos pela condição.
@@ -70,7 +71,7 @@ desinstala_devagar()
     popina "$EXE" /silencioso
     xvfb-run -a sh -c 'mono "$0" "$1" /desinstalar & xdotool search --sync --name Popina >/dev/null; xdotool key Return
         sleep 3; xdotool search --sync --name Popina >/dev/null; xdotool key Return; wait' \
-        "$RAIZ/stubs/bin/Release/net48/Windows.exe" "$P/Popina.exe"
+        "$WINDOWS" "$P/Popina.exe"
     [ ! -e "$REG" ]
     ate [ ! -e "$P" ]
 }
