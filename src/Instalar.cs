@@ -90,17 +90,17 @@ static class Instalador
 
     static void Abrir()
     {
-        string ch = Navegador();
-        if (ch == null) { Process.Start(URL); return; }
-        ProcessStartInfo x = new ProcessStartInfo(ch, Argumentos);
+        string navegador = Navegador();
+        if (navegador == null) { Process.Start(URL); return; }
+        ProcessStartInfo x = new ProcessStartInfo(navegador, Argumentos);
         x.UseShellExecute = false;
         Process.Start(x);
     }
 
     static int Instalar()
     {
-        string ch = Navegador();
-        if (ch == null)
+        string navegador = Navegador();
+        if (navegador == null)
         {
             MessageBox.Show("Para usar o Popina no computador é preciso o Microsoft Edge ou o Google Chrome. "
                 + "Vamos abrir o Popina no seu navegador.", NOME, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -121,8 +121,8 @@ static class Instalador
 
         string atalhoMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), NOME + ".lnk");
         string atalhoMesa = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), NOME + ".lnk");
-        Atalho(atalhoMenu, ch, Argumentos, ico);
-        Atalho(atalhoMesa, ch, Argumentos, ico);
+        Atalho(atalhoMenu, navegador, Argumentos, ico);
+        Atalho(atalhoMesa, navegador, Argumentos, ico);
 
         using (RegistryKey k = Registry.CurrentUser.CreateSubKey(ChaveDesinstalar))
         {
@@ -138,7 +138,7 @@ static class Instalador
         }
 
         Aviso("Pronto! O Popina foi instalado.\n\nO atalho está na Área de Trabalho e no Menu Iniciar. Vamos abrir agora.", MessageBoxIcon.Information);
-        if (!Silencioso) { ProcessStartInfo x = new ProcessStartInfo(ch, Argumentos); x.UseShellExecute = false; Process.Start(x); }
+        if (!Silencioso) { ProcessStartInfo x = new ProcessStartInfo(navegador, Argumentos); x.UseShellExecute = false; Process.Start(x); }
         return 0;
     }
 
