@@ -92,9 +92,9 @@ static class Instalador
     {
         string navegador = Navegador();
         if (navegador == null) { Process.Start(URL); return; }
-        ProcessStartInfo x = new ProcessStartInfo(navegador, Argumentos);
-        x.UseShellExecute = false;
-        Process.Start(x);
+        ProcessStartInfo comando = new ProcessStartInfo(navegador, Argumentos);
+        comando.UseShellExecute = false;
+        Process.Start(comando);
     }
 
     static int Instalar()
@@ -138,7 +138,7 @@ static class Instalador
         }
 
         Aviso("Pronto! O Popina foi instalado.\n\nO atalho está na Área de Trabalho e no Menu Iniciar. Vamos abrir agora.", MessageBoxIcon.Information);
-        if (!Silencioso) { ProcessStartInfo x = new ProcessStartInfo(navegador, Argumentos); x.UseShellExecute = false; Process.Start(x); }
+        if (!Silencioso) { ProcessStartInfo comando = new ProcessStartInfo(navegador, Argumentos); comando.UseShellExecute = false; Process.Start(comando); }
         return 0;
     }
 
@@ -162,10 +162,10 @@ static class Instalador
         if (File.Exists(ico)) File.Delete(ico);
 
         // Não dá para apagar a pasta onde este próprio programa está rodando.
-        ProcessStartInfo x = new ProcessStartInfo("cmd.exe", "/c timeout /t 2 >nul & rmdir /s /q \"" + Pasta + "\"");
-        x.CreateNoWindow = true; x.UseShellExecute = false;
+        ProcessStartInfo comando = new ProcessStartInfo("cmd.exe", "/c timeout /t 2 >nul & rmdir /s /q \"" + Pasta + "\"");
+        comando.CreateNoWindow = true; comando.UseShellExecute = false;
         Aviso("O Popina foi removido.", MessageBoxIcon.Information);
-        Process.Start(x);
+        Process.Start(comando);
         return 0;
     }
 
